@@ -102,9 +102,23 @@ public static class Example
         System.Console.WriteLine("> lazy_info (before the player exists)");
         console.TryRunCommand("lazy_info");
 
-        SpawnPlayer(Entrance);
+        Player player = SpawnPlayer(Entrance);
         Frames(10);
         System.Console.WriteLine($"Player at the entrance, after 10 frames: {Loaded()}.");
+        System.Console.WriteLine("> lazy_info");
+        console.TryRunCommand("lazy_info");
+
+        System.Console.WriteLine("The player steps through the dungeon door.");
+        player.TeleportTo(Inside, false);
+        for (int frame = 1; player.IsTeleporting(); frame++)
+        {
+            MonoBehaviour.RunFrame(0.1f);
+            if (frame % 10 != 0) continue;
+            System.Console.WriteLine($"{frame / 10} s: the screen shows {(player.ShowTeleportAnimation() ? "the portal" : "the black fade")}, " +
+                                     $"{(player.IsTeleporting() ? "still held" : "arrived")}.");
+        }
+        Frames(10);
+        System.Console.WriteLine($"Player inside at {player.transform.position:F0}: {Loaded()}.");
         System.Console.WriteLine("> lazy_info");
         console.TryRunCommand("lazy_info");
 
