@@ -14,10 +14,13 @@ public static class Example
     /// <summary>Dungeon interiors lie high above the world, here right above the entrance.</summary>
     public static readonly Vector3 Inside = new Vector3(20f, 5000f, 20f);
     public static readonly List<ZDO> Objects = new List<ZDO>();
+    /// <summary>The second player: a client standing at the entrance.</summary>
+    public const long PeerUid = 2L;
 
     /// <summary>
     /// A dungeon entrance and three surface objects; above it the interior: a generator of 36
-    /// rooms, three creatures, and a chest 300 m away, farther than the interior radius.
+    /// rooms, three creatures, and a chest 300 m away, farther than the interior radius. A second
+    /// player, a peer at the entrance, owns the first creature.
     /// </summary>
     public static void BuildWorld()
     {
@@ -38,7 +41,8 @@ public static class Example
         Spawn("Tree", new Vector3(20f, 0f, -40f));
         Spawn("Rock", new Vector3(-30f, 0f, 50f));
         Spawn("Crypt", Inside);
-        Spawn("Skeleton", new Vector3(30f, 5000f, 30f));
+        Spawn("Skeleton", new Vector3(30f, 5000f, 30f)).SetOwner(PeerUid);
+        ZNet.instance.m_peers.Add(new ZNetPeer(PeerUid, Entrance));
         Spawn("Skeleton", new Vector3(0f, 5000f, 40f));
         Spawn("Skeleton", new Vector3(50f, 5000f, 10f));
         Spawn("Chest", new Vector3(320f, 5000f, 20f));
@@ -93,10 +97,18 @@ public static class Example
         return $"loaded: {interiorLoaded} of {interior} interior objects, {surfaceLoaded} of {surface} surface objects";
     }
 
+    public static string Owner(ZDO zdo)
+    {
+        if (!zdo.HasOwner()) return "nobody";
+        return zdo.GetOwner() == ZDOMan.GetSessionID() ? "this session" : $"peer {zdo.GetOwner()}";
+    }
+
     public static void Main()
     {
         BuildWorld();
         System.Console.WriteLine($"World built: {Objects.Count} objects, the dungeon entrance at {Entrance:F0}, its interior at {Inside:F0}.");
+        ZDO creature = Objects[5];
+        System.Console.WriteLine($"A peer stands at the entrance and owns the creature at {creature.GetPosition():F0}.");
         GameObject manager = LoadPlugin();
         var console = new Terminal();
         System.Console.WriteLine("> lazy_info (before the player exists)");
@@ -104,7 +116,7 @@ public static class Example
 
         Player player = SpawnPlayer(Entrance);
         Frames(10);
-        System.Console.WriteLine($"Player at the entrance, after 10 frames: {Loaded()}.");
+        System.Console.WriteLine($"Player at the entrance, after 10 frames: {Loaded()}; the peer's creature is owned by {Owner(creature)}.");
         System.Console.WriteLine("> lazy_info");
         console.TryRunCommand("lazy_info");
 
@@ -118,7 +130,7 @@ public static class Example
                                      $"{(player.IsTeleporting() ? "still held" : "arrived")}.");
         }
         Frames(10);
-        System.Console.WriteLine($"Player inside at {player.transform.position:F0}: {Loaded()}.");
+        System.Console.WriteLine($"Player inside at {player.transform.position:F0}: {Loaded()}; the peer's creature is owned by {Owner(creature)}.");
         System.Console.WriteLine("> lazy_info");
         console.TryRunCommand("lazy_info");
 

@@ -167,8 +167,3 @@ public class EntryTests : WorldTest
         }
     }
 }
-
-public static class Faults
-{
-    public static bool Throw() => throw new System.InvalidOperationException("injected fault");
-}

@@ -53,3 +53,9 @@ public abstract class WorldTest : System.IDisposable
         System.Console.SetOut(_stdout);
     }
 }
+
+/// <summary>A prefix that makes the patched method throw, to reach the plugin's error paths.</summary>
+public static class Faults
+{
+    public static bool Throw() => throw new System.InvalidOperationException("injected fault");
+}
