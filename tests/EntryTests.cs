@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-using HarmonyLib;
 using LazyDungeons;
 using UnityEngine;
 using Xunit;
@@ -7,8 +5,6 @@ using Xunit;
 public class EntryTests : WorldTest
 {
     private const string Debug = "[9 - Debug]\nDebugLogging = true\n";
-
-    private int Count(string text) => Regex.Matches(LogText, Regex.Escape(text)).Count;
 
     /// <summary>Plays frames of a tenth of a second until the teleport ends; returns how many.</summary>
     private static int Enter(Player player, Vector3 target)
@@ -149,21 +145,12 @@ public class EntryTests : WorldTest
     [Fact]
     public void AThrowingReadinessCheckIsLoggedOnceAndTheEntryGoesOn()
     {
-        var faults = new Harmony("tests.faults");
-        faults.Patch(AccessTools.Method(typeof(Interior), nameof(Interior.DungeonReady)),
-            prefix: new HarmonyMethod(typeof(Faults), nameof(Faults.Throw)));
-        try
-        {
-            Load();
-            Player player = PlayerAtTheEntrance();
-            Assert.Equal(1, Enter(player, Example.Inside));
-            player.transform.position = Example.Entrance;
-            Enter(player, Example.Inside);
-            Assert.Equal(1, Count("Dungeon readiness failed (further errors here are not logged)"));
-        }
-        finally
-        {
-            faults.UnpatchSelf();
-        }
+        Fault(nameof(Interior.DungeonReady));
+        Load();
+        Player player = PlayerAtTheEntrance();
+        Assert.Equal(1, Enter(player, Example.Inside));
+        player.transform.position = Example.Entrance;
+        Enter(player, Example.Inside);
+        Assert.Equal(1, Count("Dungeon readiness failed (further errors here are not logged)"));
     }
 }

@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-using HarmonyLib;
 using LazyDungeons;
 using UnityEngine;
 using Xunit;
@@ -72,20 +70,11 @@ public class OwnershipTests : WorldTest
     [Fact]
     public void WhenThePluginsPassThrowsTheGamesOwnPassRuns()
     {
-        var faults = new Harmony("tests.faults");
-        faults.Patch(AccessTools.Method(typeof(Interior), nameof(Interior.PeerMaySimulate)),
-            prefix: new HarmonyMethod(typeof(Faults), nameof(Faults.Throw)));
-        try
-        {
-            Load();
-            Example.SpawnPlayer(Example.Entrance);
-            Example.Frames(2);
-            Assert.Equal(Session, Generator.GetOwner());
-            Assert.Single(Regex.Matches(LogText, Regex.Escape("ReleaseNearbyZDOS failed (further errors here are not logged)")));
-        }
-        finally
-        {
-            faults.UnpatchSelf();
-        }
+        Fault(nameof(Interior.PeerMaySimulate));
+        Load();
+        Example.SpawnPlayer(Example.Entrance);
+        Example.Frames(2);
+        Assert.Equal(Session, Generator.GetOwner());
+        Assert.Equal(1, Count("ReleaseNearbyZDOS failed (further errors here are not logged)"));
     }
 }

@@ -4,6 +4,7 @@
  */
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using HarmonyLib;
 using LazyDungeons;
 using UnityEngine;
@@ -31,6 +32,7 @@ public abstract class WorldTest : System.IDisposable
     }
 
     protected string LogText => _log.ToString();
+    protected int Count(string text) => Regex.Matches(LogText, Regex.Escape(text)).Count;
 
     protected void Load(string config = null)
     {
@@ -47,8 +49,15 @@ public abstract class WorldTest : System.IDisposable
     protected static ZDO Skeleton => Example.Objects[5];
     protected static ZDO Chest => Example.Objects[8];
 
+    /// <summary>Makes Interior's method of that name throw until the test ends.</summary>
+    protected static void Fault(string method)
+    {
+        Faults.Harmony.Patch(AccessTools.Method(typeof(Interior), method), prefix: new HarmonyMethod(typeof(Faults), nameof(Faults.Throw)));
+    }
+
     public void Dispose()
     {
+        Faults.Harmony.UnpatchSelf();
         MonoBehaviour.DestroyAll();
         System.Console.SetOut(_stdout);
     }
@@ -57,5 +66,6 @@ public abstract class WorldTest : System.IDisposable
 /// <summary>A prefix that makes the patched method throw, to reach the plugin's error paths.</summary>
 public static class Faults
 {
+    public static readonly Harmony Harmony = new Harmony("tests.faults");
     public static bool Throw() => throw new System.InvalidOperationException("injected fault");
 }
