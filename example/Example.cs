@@ -124,7 +124,7 @@ public static class Example
         player.TeleportTo(Inside, false);
         for (int frame = 1; player.IsTeleporting(); frame++)
         {
-            MonoBehaviour.RunFrame(0.1f);
+            Frames(1);
             if (frame % 10 != 0) continue;
             System.Console.WriteLine($"{frame / 10} s: the screen shows {(player.ShowTeleportAnimation() ? "the portal" : "the black fade")}, " +
                                      $"{(player.IsTeleporting() ? "still held" : "arrived")}.");

@@ -98,7 +98,7 @@ namespace BepInEx.Configuration
         {
             _file = file;
             _range = range;
-            _value = range == null ? value : range.Clamp(value);
+            _value = Held(value);
         }
 
         public T Value
@@ -106,10 +106,13 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                _value = _range == null ? value : _range.Clamp(value);
+                _value = Held(value);
                 if (_file.SaveOnConfigSet) _file.Save();
             }
         }
+
+        /// <summary>The value held inside the acceptable range, when there is one.</summary>
+        private T Held(T value) => _range == null ? value : _range.Clamp(value);
     }
 
     public class ConfigFile

@@ -19,13 +19,6 @@ public class EntryTests : WorldTest
         return frames;
     }
 
-    private static Player PlayerAtTheEntrance()
-    {
-        Player player = Example.SpawnPlayer(Example.Entrance);
-        Example.Frames(2);
-        return player;
-    }
-
     [Fact]
     public void InteriorLoadsOnlyForAPlayerInsideAndWithinTheRadius()
     {

@@ -12,8 +12,7 @@ public class OwnershipTests : WorldTest
         ZDO leftBehind = Example.Objects[6];
         leftBehind.SetOwner(9L);
         Load();
-        Player player = Example.SpawnPlayer(Example.Entrance);
-        Example.Frames(1);
+        Player player = PlayerAtTheEntrance();
         Assert.False(Skeleton.HasOwner());
         Assert.False(Generator.HasOwner());
         Assert.Equal(Session, Tree.GetOwner());
@@ -53,8 +52,7 @@ public class OwnershipTests : WorldTest
     {
         Skeleton.Persistent = false;
         Load();
-        Example.SpawnPlayer(Example.Entrance);
-        Example.Frames(1);
+        PlayerAtTheEntrance();
         Assert.Equal(Example.PeerUid, Skeleton.GetOwner());
     }
 
@@ -62,8 +60,7 @@ public class OwnershipTests : WorldTest
     public void DisabledRunsTheGamesOwnPass()
     {
         Load("[1 - General]\nEnabled = false\n");
-        Example.SpawnPlayer(Example.Entrance);
-        Example.Frames(1);
+        PlayerAtTheEntrance();
         Assert.Equal(Session, Generator.GetOwner());
     }
 
@@ -72,8 +69,7 @@ public class OwnershipTests : WorldTest
     {
         Fault(nameof(Interior.PeerMaySimulate));
         Load();
-        Example.SpawnPlayer(Example.Entrance);
-        Example.Frames(2);
+        PlayerAtTheEntrance();
         Assert.Equal(Session, Generator.GetOwner());
         Assert.Equal(1, Count("ReleaseNearbyZDOS failed (further errors here are not logged)"));
     }

@@ -16,8 +16,7 @@ public class PluginTests : WorldTest
             Assert.Contains($"\n{key} = ", config);
         }
         Assert.True(Terminal.Commands.ContainsKey("lazy_info"));
-        Example.SpawnPlayer(Example.Entrance);
-        Example.Frames(2);
+        PlayerAtTheEntrance();
         Assert.Contains("LazyDungeons 0.1.0 loaded (", LogText);
         Assert.Contains("Config: Enabled=True, InteriorRadius=256 m, PortalLoadingScreen=True, LoadTimeout=60 s, DebugLogging=False", LogText);
         Assert.False(Example.IsLoaded(Skeleton));
@@ -43,8 +42,7 @@ public class PluginTests : WorldTest
     public void DisabledLeavesTheGamesOwnLoading()
     {
         Load("[1 - General]\nEnabled = false\n");
-        Example.SpawnPlayer(Example.Entrance);
-        Example.Frames(2);
+        PlayerAtTheEntrance();
         Assert.True(Example.Objects.All(Example.IsLoaded));
     }
 
@@ -70,8 +68,7 @@ public class PluginTests : WorldTest
         surfaceGenerator.SetOwner(7L);
         ZNet.instance.m_peers.Add(new ZNetPeer(7L, new Vector3(20f, 0f, 60f)));
         Load();
-        Player player = Example.SpawnPlayer(Example.Entrance);
-        Example.Frames(2);
+        Player player = PlayerAtTheEntrance();
         Console.TryRunCommand("lazy_info");
         Assert.Equal(new[]
         {

@@ -44,6 +44,14 @@ public abstract class WorldTest : System.IDisposable
         Manager = Example.LoadPlugin();
     }
 
+    /// <summary>Spawns the local player at the dungeon entrance and plays two frames there.</summary>
+    protected static Player PlayerAtTheEntrance()
+    {
+        Player player = Example.SpawnPlayer(Example.Entrance);
+        Example.Frames(2);
+        return player;
+    }
+
     protected static ZDO Tree => Example.Objects[1];
     protected static ZDO Generator => Example.Objects[4];
     protected static ZDO Skeleton => Example.Objects[5];
