@@ -79,13 +79,13 @@ namespace LazyDungeons
             Log.Guard("Dungeon readiness", () => { ready = Interior.DungeonReady(point, out waitingFor); });
             if (ready) return;
 
-            float ttl = Interior.TeleportTime(local);
+            float waited = Interior.TeleportTime(local);
             // Example with the default 60 s: at a timer of 61 s the hold is released, with one
             // warning per target point.
-            if (ttl > PluginConfig.LoadTimeout.Value)
+            if (waited > PluginConfig.LoadTimeout.Value)
             {
                 Log.WarnOnce("timeout@" + point.ToString("F0"),
-                    $"Gave up waiting for the dungeon at {point:F0} after {ttl:0} s ({waitingFor}). Letting the game place you.");
+                    $"Gave up waiting for the dungeon at {point:F0} after {waited:0} s ({waitingFor}). Letting the game place you.");
                 return;
             }
 
