@@ -161,8 +161,7 @@ namespace LazyDungeons
         {
             if (list == null || list.Count == 0) return;
             // RemoveAll drops hidden entries in place and returns how many it removed.
-            int removed = list.RemoveAll(HiddenHerePredicate);
-            HiddenTotal += removed;
+            HiddenTotal += list.RemoveAll(HiddenHerePredicate);
         }
 
         /// <summary>
